@@ -103,8 +103,8 @@ namespace FwLoaderUI
                     MessageBoxButtons.OK, 
                     MessageBoxIcon.Hand) == DialogResult.OK)
                 {
-                    // Close runs inside the constructor, before Application.Run has shown the
-                    // form.
+                    // Close runs inside the constructor and disposes the form before it is shown,
+                    // so Program.Main does not run it.
                     Close();
                 }
             }
@@ -370,8 +370,8 @@ namespace FwLoaderUI
         }
 
         /// <summary>
-        /// A failed start (for example, a missing or blocked executable) leaves _inProgress true
-        /// and the UI locked, because Exited never fires.
+        /// A failed start (for example, a missing or blocked executable) raises no Exited event,
+        /// so _inProgress is cleared and the UI unlocked here.
         /// </summary>
         private void ExecuteLoader(string args)
         {
@@ -383,6 +383,8 @@ namespace FwLoaderUI
             catch (Exception e)
             {
                 lblResult.Text = e.Message;
+                _inProgress = false;
+                LockUI(false);
             }
         }
 

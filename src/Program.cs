@@ -14,7 +14,12 @@ namespace FwLoaderUI
             // Must run before any control is created, so that visual styles apply to the form.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            var form = new MainForm();
+            // The form closes itself in its constructor when the loader is not found.
+            if (!form.IsDisposed)
+            {
+                Application.Run(form);
+            }
         }
     }
 }
