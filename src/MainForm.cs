@@ -60,16 +60,16 @@ namespace FwLoaderUI
                         Environment.CurrentDirectory),
                 });
 
-            var assmeblyPath = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+            var assemblyPath = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
             File.AppendAllLines(_logFile, new List<string>
                 {
                     string.Format("{0:yyyy.MM.dd HH:mm:ss.fff} " +
                         "Executing assembly location: \"{1}\".",
                         DateTime.Now,
-                        assmeblyPath),
+                        assemblyPath),
                 });
 
-            _exePath = Path.GetDirectoryName(assmeblyPath);
+            _exePath = Path.GetDirectoryName(assemblyPath);
             File.AppendAllLines(_logFile, new List<string>
                 {
                     string.Format("{0:yyyy.MM.dd HH:mm:ss.fff} " +
