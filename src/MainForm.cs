@@ -32,7 +32,7 @@ namespace FwLoaderUI
         /// </summary>
         private string _logFile = string.Format(@"{0}\C167LoaderLog.txt",
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-        private string _exePath = string.Empty;
+        private string _exeDirectory = string.Empty;
         private bool _inProgress = false;
         private IContainer components = null;
         private Button btnUpdate;
@@ -69,13 +69,13 @@ namespace FwLoaderUI
                         assemblyPath),
                 });
 
-            _exePath = Path.GetDirectoryName(assemblyPath);
+            _exeDirectory = Path.GetDirectoryName(assemblyPath);
             File.AppendAllLines(_logFile, new List<string>
                 {
                     string.Format("{0:yyyy.MM.dd HH:mm:ss.fff} " +
                         "Executing assembly directory: \"{1}\".",
                         DateTime.Now,
-                        _exePath),
+                        _exeDirectory),
                 });
 
             lblResult.Text = string.Empty;
@@ -299,7 +299,7 @@ namespace FwLoaderUI
             string firmwareFile = rbLux.Checked ? FIRMWARE_FILE_LUX : FIRMWARE_FILE_SKY;
             // Searches only the executable's directory. With several matches, the first one
             // returned is used, and the order is not defined.
-            var files = Directory.GetFiles(_exePath, firmwareFile);
+            var files = Directory.GetFiles(_exeDirectory, firmwareFile);
             string fwFile = @"";
             // When no file matches, an empty path is still passed as /F"", and the loader is left
             // to report the result.
@@ -403,7 +403,7 @@ namespace FwLoaderUI
             }
 
             // Check the directory this MainForm is in
-            string fullFileName = string.Format(@"{0}\{1}", _exePath, LOADER);
+            string fullFileName = string.Format(@"{0}\{1}", _exeDirectory, LOADER);
             // Reached only when the loader is not in the current directory.
             File.AppendAllLines(_logFile, new List<string>
                 {
