@@ -327,8 +327,8 @@ namespace FwLoaderUI
 
             File.AppendAllLines(_logFile, new List<string>
                 {
-                    string.Format("{0} Parsed Download arguments: \"{1}\".",
-                        string.Format("{0:yyyy.MM.dd HH:mm:ss.fff}", DateTime.Now),
+                    string.Format("{0:yyyy.MM.dd HH:mm:ss.fff} Parsed Download arguments: \"{1}\".",
+                        DateTime.Now,
                         args),
                 });
 
@@ -346,8 +346,8 @@ namespace FwLoaderUI
 
             File.AppendAllLines(_logFile, new List<string>
                 {
-                    string.Format("{0} Parsed Calibrate arguments: \"{1}\".",
-                        string.Format("{0:yyyy.MM.dd HH:mm:ss.fff}", DateTime.Now),
+                    string.Format("{0:yyyy.MM.dd HH:mm:ss.fff} Parsed Calibrate arguments: \"{1}\".",
+                        DateTime.Now,
                         args),
                 });
 
