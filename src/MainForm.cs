@@ -398,11 +398,11 @@ namespace FwLoaderUI
             // Check the default directory from which this executable was called
             if (File.Exists(LOADER))
             {
-                // C167loader is in the same directory from which this MainForm was started
+                // C167loader is in the same directory from which this program was started
                 return new Tuple<bool, string, string>(true, LOADER, string.Empty);
             }
 
-            // Check the directory this MainForm is in
+            // Check the directory this program is in
             string fullFileName = string.Format(@"{0}\{1}", _exeDirectory, LOADER);
             // Reached only when the loader is not in the current directory.
             File.AppendAllLines(_logFile, new List<string>
