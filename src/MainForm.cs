@@ -300,7 +300,7 @@ namespace FwLoaderUI
             // Searches only the executable's directory. With several matches, the first one
             // returned is used, and the order is not defined.
             var files = Directory.GetFiles(_exeDirectory, firmwareFile);
-            string fwFile = @"";
+            string fwFile = string.Empty;
             // When no file matches, an empty path is still passed as /F"", and the loader is left
             // to report the result.
             if (files != null && files.Count() > 0)
